@@ -134,14 +134,14 @@ class Service:
     def finish_check(self):
         up = {"checkedAt": now_iso(), "error": "", "latest": ""}
         try:
-            found = [os.path.splitext(n)[0] if not os.path.isdir(os.path.join(self.update_dir, n)) else n
-                     for n in os.listdir(self.update_dir)] if self.update_dir else None
-            if found is None:
+            if not self.update_dir:
                 up.update(state="failed", error="配置里没有填更新目录 update_dir")
             else:
-                newer = [v for v in found if version_key(v) > version_key(VERSION)]
-                if newer:
-                    up.update(state="waiting", latest=max(newer, key=version_key))
+                found = [n if os.path.isdir(os.path.join(self.update_dir, n)) else os.path.splitext(n)[0]
+                         for n in os.listdir(self.update_dir)]
+                newest = max(found, key=version_key, default=VERSION)
+                if version_key(newest) > version_key(VERSION):
+                    up.update(state="waiting", latest=newest)
                 else:
                     up.update(state="latest", latest=VERSION)
         except OSError as e:

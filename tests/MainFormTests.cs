@@ -148,32 +148,31 @@ public class MainFormTests
         Running();
     }
 
+    /// <summary>Stops the service and runs the check with no schtasks.exe on PATH, so the task can't start it.</summary>
+    void StoppedWithoutTaskScheduler(Action check)
+    {
+        StopService();
+        Environment.SetEnvironmentVariable("PATH", savedPath);
+        try { check(); }
+        finally { SetUpPath(); }
+    }
+
     [Test]
     public void StoppedServiceStartsDirectlyWhenTaskFails()
     {
-        StopService();
-        Environment.SetEnvironmentVariable("PATH", savedPath);   // no schtasks.exe
-        try
-        {
-            MainForm f = NewForm(BinDir);
-            Assert.IsNotNull(Call(f, "EnsureRunning"));
-        }
-        finally { SetUpPath(); }
+        StoppedWithoutTaskScheduler(() => Assert.IsNotNull(Call(NewForm(BinDir), "EnsureRunning")));
     }
 
     [Test]
     public void StoppedServiceWithMissingFilesShowsError()
     {
-        StopService();
-        Environment.SetEnvironmentVariable("PATH", savedPath);
-        try
+        StoppedWithoutTaskScheduler(() =>
         {
             MainForm f = NewForm(emptyDir);
             Set(f, "starting", false);
             Call(f, "Show", Call(f, "EnsureRunning"));
             Assert.AreEqual("● 服务没有运行：程序文件不完整，请重新安装", Text(f, "lblStatus"));
-        }
-        finally { SetUpPath(); }
+        });
     }
 
     void SetUpPath()
